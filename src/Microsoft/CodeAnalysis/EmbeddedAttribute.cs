@@ -1,0 +1,10 @@
+using System;
+
+namespace Microsoft.CodeAnalysis
+{
+    // ReSharper disable once CheckNamespace
+    internal sealed class EmbeddedAttribute : Attribute
+    {
+
+    }
+}
