@@ -80,6 +80,16 @@ namespace EvdaLia
                 Trigger = null;
             }
 
+            /// <summary>
+            /// Records the update time, and keeps the first time of a run of values above Max as
+            /// Trigger. A value within Max clears it.
+            /// </summary>
+            public void Update(double value, Ticks timestamp)
+            {
+                LastUpdate = timestamp;
+                Trigger = value > Max ? Trigger ?? timestamp : (Ticks?)null;
+            }
+
             public override string ToString()
             {
                 return (

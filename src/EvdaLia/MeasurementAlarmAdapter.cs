@@ -99,6 +99,16 @@ namespace EvdaLia
                 Trigger = null;
             }
 
+            /// <summary>
+            /// Records the update time, and keeps the first time of a run of values outside
+            /// [Min, Max] as Trigger. A value within the band clears it.
+            /// </summary>
+            public void Update(double value, Ticks timestamp)
+            {
+                LastUpdate = timestamp;
+                Trigger = value < Min || value > Max ? Trigger ?? timestamp : (Ticks?)null;
+            }
+
             public override string ToString()
             {
                 return $"min={Min}; max={Max}; " +
