@@ -82,7 +82,7 @@ namespace EvdaLia
 
             /// <summary>
             /// Records the update time, and keeps the first time of a run of values above Max as
-            /// Trigger. A value within Max clears it.
+            /// Trigger. Any other value, NaN included, clears it.
             /// </summary>
             public void Update(double value, Ticks timestamp)
             {

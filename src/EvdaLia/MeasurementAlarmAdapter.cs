@@ -101,7 +101,7 @@ namespace EvdaLia
 
             /// <summary>
             /// Records the update time, and keeps the first time of a run of values outside
-            /// [Min, Max] as Trigger. A value within the band clears it.
+            /// [Min, Max] as Trigger. Any other value, NaN included, clears it.
             /// </summary>
             public void Update(double value, Ticks timestamp)
             {

@@ -35,8 +35,6 @@ namespace GSF
         /// </summary>
         public string ToString(string format, IFormatProvider formatProvider) => new DateTime(m_value).ToString(format, formatProvider);
 
-        public override string ToString() => m_value.ToString();
-
         /// <summary>
         /// Gets the offset of each of <paramref name="samplesPerSecond"/> evenly spaced frames within one second.
         /// </summary>

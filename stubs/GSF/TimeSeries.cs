@@ -22,8 +22,6 @@ namespace GSF.TimeSeries
 
         public static MeasurementKey LookUpBySignalID(Guid signalID) =>
             signalID == Guid.Empty ? Undefined : s_keys.GetOrAdd(signalID, id => new MeasurementKey(id));
-
-        public override string ToString() => SignalID.ToString();
     }
 
     public interface IMeasurement

@@ -12,7 +12,7 @@ namespace GSF.Units
 
         private readonly double m_radians;
 
-        public Angle(double radians)
+        private Angle(double radians)
         {
             m_radians = radians;
         }
