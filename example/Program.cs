@@ -42,8 +42,11 @@ namespace EvdaLia.Example
                 return 1;
             }
 
+            Dictionary<Guid, string> tags = metadata.Tables["ActiveMeasurements"].AsEnumerable()
+                .ToDictionary(row => row.Field<Guid>("SignalID"), row => row.Field<string>("PointTag"));
+
             foreach (IMeasurement measurement in Route(adapter, ReadMeasurements(File.ReadAllLines(args[1]), metadata)))
-                Console.WriteLine(Format(measurement, metadata));
+                Console.WriteLine(Format(measurement, tags));
 
             Console.WriteLine();
             Console.Write(adapter.Status);
@@ -67,7 +70,7 @@ namespace EvdaLia.Example
             foreach (string column in new[] { "PointTag", "SignalType", "Phase", "Device" })
                 table.Columns.Add(column, typeof(string));
 
-            foreach (string[] fields in lines.Skip(1).Where(line => line.Trim().Length > 0).Select(line => line.Split(',')))
+            foreach (string[] fields in ReadRows(lines))
                 table.Rows.Add(Guid.Parse(fields[0]), fields[1], fields[2], fields[3], fields[4]);
 
             return metadata;
@@ -83,7 +86,7 @@ namespace EvdaLia.Example
 
             List<List<IMeasurement>> batches = new List<List<IMeasurement>>();
 
-            foreach (string[] fields in lines.Skip(1).Where(line => line.Trim().Length > 0).Select(line => line.Split(',')))
+            foreach (string[] fields in ReadRows(lines))
             {
                 Measurement measurement = new Measurement
                 {
@@ -146,10 +149,15 @@ namespace EvdaLia.Example
             return output;
         }
 
-        private static string Format(IMeasurement measurement, DataSet metadata)
+        /// <summary>
+        /// Splits the CSV lines after the header into fields, skipping blank lines.
+        /// </summary>
+        private static IEnumerable<string[]> ReadRows(IEnumerable<string> lines) =>
+            lines.Skip(1).Where(line => line.Trim().Length > 0).Select(line => line.Split(','));
+
+        private static string Format(IMeasurement measurement, Dictionary<Guid, string> tags)
         {
-            DataRow row = metadata.Tables["ActiveMeasurements"].AsEnumerable().FirstOrDefault(metadataRow => metadataRow.Field<Guid>("SignalID") == measurement.Key.SignalID);
-            string tag = row?.Field<string>("PointTag") ?? measurement.Key.SignalID.ToString();
+            string tag = tags.TryGetValue(measurement.Key.SignalID, out string pointTag) ? pointTag : measurement.Key.SignalID.ToString();
 
             return $"{new DateTime(measurement.Timestamp).ToString(TimestampFormat, CultureInfo.InvariantCulture)},{tag},{measurement.Value.ToString(CultureInfo.InvariantCulture)}";
         }

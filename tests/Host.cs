@@ -13,6 +13,8 @@ namespace EvdaLia.Tests
     /// </summary>
     internal sealed class Host
     {
+        private static readonly DateTime Origin = new DateTime(2026, 1, 1);
+
         /// <summary>
         /// The eleven outputs OUT0 to OUT10, which every host's metadata holds.
         /// </summary>
@@ -36,7 +38,7 @@ namespace EvdaLia.Tests
             IEnumerable<string> lines = frames
                 .Select(frame => frame.Split(' '))
                 .SelectMany(fields => fields.Skip(1).Select(field =>
-                    $"{new DateTime(2026, 1, 1).AddMilliseconds(int.Parse(fields[0])):yyyy-MM-dd HH:mm:ss.fff},{field.Replace('=', ',')}"));
+                    $"{Origin.AddMilliseconds(int.Parse(fields[0])):yyyy-MM-dd HH:mm:ss.fff},{field.Replace('=', ',')}"));
 
             return Program.ReadMeasurements(new[] { "Timestamp,PointTag,Value" }.Concat(lines), DataSource);
         }
@@ -50,7 +52,7 @@ namespace EvdaLia.Tests
         public string Series(IEnumerable<IMeasurement> measurements, string tag) =>
             string.Join(" ", measurements
                 .Where(measurement => Tag(measurement) == tag)
-                .Select(measurement => $"{(measurement.Timestamp - new DateTime(2026, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond}={measurement.Value}"));
+                .Select(measurement => $"{(measurement.Timestamp - Origin.Ticks) / TimeSpan.TicksPerMillisecond}={measurement.Value}"));
 
         /// <summary>
         /// The sorted tags of the measurements; "?" for one without metadata.
