@@ -87,7 +87,7 @@ namespace EvdaLia
             public void Update(double value, Ticks timestamp)
             {
                 LastUpdate = timestamp;
-                Trigger = value > Max ? Trigger ?? timestamp : (Ticks?)null;
+                Trigger = value > Max ? Trigger ?? timestamp : null;
             }
 
             public override string ToString()
@@ -608,9 +608,7 @@ namespace EvdaLia
         /// </summary>
         private string GetEnergyFilter(int band)
         {
-            int num = band;
-
-            return EnergyFilterFormat.Interpolate(new { BandNum = num });
+            return EnergyFilterFormat.Interpolate(new { BandNum = band });
         }
 
         #endregion

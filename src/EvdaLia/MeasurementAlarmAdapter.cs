@@ -87,8 +87,7 @@ namespace EvdaLia
                 {
                     // The default only keeps this property total; IsAlarmRaised checks Trigger for
                     // null before using it.
-                    Ticks trigger = Trigger ?? default(Ticks);
-                    return LastUpdate - trigger;
+                    return LastUpdate - (Trigger ?? default(Ticks));
                 }
             }
 
@@ -106,7 +105,7 @@ namespace EvdaLia
             public void Update(double value, Ticks timestamp)
             {
                 LastUpdate = timestamp;
-                Trigger = value < Min || value > Max ? Trigger ?? timestamp : (Ticks?)null;
+                Trigger = value < Min || value > Max ? Trigger ?? timestamp : null;
             }
 
             public override string ToString()
@@ -388,7 +387,7 @@ namespace EvdaLia
             // dropout does not set off the alarm timers.
             double publishedFrequency = !frameStatus && chatter ? m_lastValidFrequency : frequency;
             double publishedVoltage = !frameStatus && chatter ? m_lastValidVoltage : voltage;
-            List<IMeasurement> newMeasurements = new List<IMeasurement>(1) { Measurement.Clone(OutputMeasurements[(int)Output.Status], (publishedStatus) ? 1 : 0, frame.Timestamp) };
+            List<IMeasurement> newMeasurements = new List<IMeasurement>(1) { Measurement.Clone(OutputMeasurements[(int)Output.Status], publishedStatus ? 1 : 0, frame.Timestamp) };
             int offset = 1;
 
             // The frequency outputs come right after the status output, and voltage outputs follow
