@@ -343,7 +343,7 @@ namespace EvdaLia
         /// </para>
         /// <para>
         /// Note that the <see cref="IFrame.Measurements"/> dictionary of the provided <paramref name="frame"/> is
-        /// a concurrent dictionay. This means it can be changed at any time by another thread - so any enumeration
+        /// a concurrent dictionary. This means it can be changed at any time by another thread - so any enumeration
         /// of this dictionary will need to be thread-safe.
         /// </para>
         /// </remarks>
@@ -354,14 +354,14 @@ namespace EvdaLia
 
             // A measurement missing from the frame leaves its value as NaN, which makes the frame
             // status false.
-            if (frame.Measurements.TryGetValue(InputMeasurementKeys[0], out IMeasurement fmeasurement))
+            if (frame.Measurements.TryGetValue(InputMeasurementKeys[0], out IMeasurement frequencyMeasurement))
             {
-                frequency = fmeasurement.AdjustedValue;
+                frequency = frequencyMeasurement.AdjustedValue;
             }
 
-            if (frame.Measurements.TryGetValue(InputMeasurementKeys[1], out IMeasurement vmeasurement))
+            if (frame.Measurements.TryGetValue(InputMeasurementKeys[1], out IMeasurement voltageMeasurement))
             {
-                voltage = vmeasurement.AdjustedValue;
+                voltage = voltageMeasurement.AdjustedValue;
             }
 
             // The bounds are exclusive and voltage has only a lower limit; at the defaults,

@@ -62,7 +62,7 @@ namespace EvdaLia
             FactoryLookup = DataSource
                 .Tables["ActiveMeasurements"]
                 .AsEnumerable()
-                .Select(Row => new { MeasurementKey = GetMeasurementKey(Row), Row })
+                .Select(row => new { MeasurementKey = GetMeasurementKey(row), Row = row })
                 .Where(activeMeasurement => IsInputMeasurement(activeMeasurement.MeasurementKey))
                 .ToDictionary(activeMeasurement => activeMeasurement.MeasurementKey, activeMeasurement => GetWrapperFactory(activeMeasurement.Row));
         }
