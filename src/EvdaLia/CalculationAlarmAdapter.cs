@@ -399,7 +399,7 @@ namespace EvdaLia
             // Output index 0 is the oscillation summary. Each alarm owns two slots after it:
             // status, then event. Angle uses 1–2, band 1 uses 3–4, band 2 uses 5–6, band 3 uses
             // 7–8 and band 4 uses 9–10.
-            int offset = 1;
+            int offset = (int)Output.AlarmStatus;
 
             // A nonzero quality status value counts as good data.
             bool status =

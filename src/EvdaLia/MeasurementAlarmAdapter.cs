@@ -388,7 +388,7 @@ namespace EvdaLia
             double publishedFrequency = !frameStatus && chatter ? m_lastValidFrequency : frequency;
             double publishedVoltage = !frameStatus && chatter ? m_lastValidVoltage : voltage;
             List<IMeasurement> newMeasurements = new List<IMeasurement>(1) { Measurement.Clone(OutputMeasurements[(int)Output.Status], publishedStatus ? 1 : 0, frame.Timestamp) };
-            int offset = 1;
+            int offset = (int)Output.AlarmStatus;
 
             // The frequency outputs come right after the status output, and voltage outputs follow
             // the last frequency pair.
